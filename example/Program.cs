@@ -137,8 +137,9 @@ public sealed class Store
                 Console.WriteLine("funds " + game.gameFunds.ToString("0.00", CultureInfo.InvariantCulture));
                 break;
             case "list":
-                ProductListing.ProductData data = listing.productsData[int.Parse(words[1])];
-                board.AddShoppingListProduct(int.Parse(words[1]), data.basePricePerUnit * listing.tierInflation[data.productTier] * data.maxItemsPerBox);
+                id = int.Parse(words[1]);
+                ProductListing.ProductData data = listing.productsData[id];
+                board.AddShoppingListProduct(id, data.basePricePerUnit * listing.tierInflation[data.productTier] * data.maxItemsPerBox);
                 break;
             case "buy":
                 board.BuyCargo();

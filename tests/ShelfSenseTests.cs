@@ -37,6 +37,9 @@ public sealed class ShelfSenseTests : IDisposable
         return output.ToString();
     }
 
+    // Commands that open the settings window, click one button and close the window again.
+    private static string Switch(string caption) => "key F7\nwait 0.1\nclick " + caption + "\nwait 0.1\nkey F7\n";
+
     [Fact]
     public void OrdersOneBoxOfEachSoldOutBaselineProduct()
     {
@@ -105,8 +108,7 @@ public sealed class ShelfSenseTests : IDisposable
     [InlineData(false)]
     public void NotificationShowsOrderedNamesForTenSeconds(bool overlay)
     {
-        string setOverlay = overlay ? "" : "key F7\nwait 0.1\nclick SCREEN OVERLAY  ON\nwait 0.1\nkey F7\n";
-        string shown = Run(Shop + "product 4 0 1 10\n" + setOverlay + "key F8\nwait 1\nshow");
+        string shown = Run(Shop + "product 4 0 1 10\n" + (overlay ? "" : Switch("SCREEN OVERLAY  ON")) + "key F8\nwait 1\nshow");
         Assert.Equal(overlay, shown.Contains("label AUTO ORDER  •  3 boxes\nlabel • Milk\nlabel • Milk\nlabel • Coffee\nlabel • Coffee\nlabel • Product #4\nlabel • Product #4\nfunds"));
         Assert.DoesNotContain("label", Run("wait 10\nshow"));
     }
@@ -116,8 +118,7 @@ public sealed class ShelfSenseTests : IDisposable
     [InlineData(false)]
     public void ChatSummaryGoesOutThroughTheHostPlayer(bool chat)
     {
-        string setChat = chat ? "" : "key F7\nwait 0.1\nclick GAME CHAT  ON\n";
-        string shown = Run(Shop + "funds 6000\nproduct 4 0 1 10 Tea\nproduct 5 0 1 10 Salt\nproduct 6 0 1 10 Rice\nproduct 7 0 1 10 Soap\n" + setChat + "key F8\nwait 1");
+        string shown = Run(Shop + "funds 6000\nproduct 4 0 1 10 Tea\nproduct 5 0 1 10 Salt\nproduct 6 0 1 10 Rice\nproduct 7 0 1 10 Soap\n" + (chat ? "" : Switch("GAME CHAT  ON")) + "key F8\nwait 1");
         Assert.Equal(chat ? "[chat] ShelfSense: Ordered 6 boxes ($106.00): Milk, Coffee, Tea, Salt +2 more\n" : "", shown);
     }
 
