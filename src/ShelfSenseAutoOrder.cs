@@ -689,8 +689,7 @@ namespace ShelfSenseAutoOrder
             float viewportHeight = Mathf.Max(180f, window.height - 120f);
             GUILayout.BeginArea(new Rect(22f, 48f, window.width - 44f, viewportHeight));
             settingsScroll = GUILayout.BeginScrollView(settingsScroll, GUILayout.Height(viewportHeight));
-            bool nextEnabled = GUILayout.Button(enabledThisRun ? "AUTO ORDERING  ON" : "AUTO ORDERING  OFF", buttonStyle, GUILayout.Height(42f));
-            if (nextEnabled)
+            if (GUILayout.Button(enabledThisRun ? "AUTO ORDERING  ON" : "AUTO ORDERING  OFF", buttonStyle, GUILayout.Height(42f)))
             {
                 ToggleOrdering();
             }
@@ -723,8 +722,7 @@ namespace ShelfSenseAutoOrder
 
             GUILayout.Space(12f);
             GUILayout.Label("NEW STOCK", headingStyle, GUILayout.Height(28f));
-            bool nextIncludeNew = GUILayout.Button(includeNew.Value ? "NEW STOCK  ON" : "NEW STOCK  OFF", buttonStyle, GUILayout.Height(36f));
-            if (nextIncludeNew)
+            if (GUILayout.Button(includeNew.Value ? "NEW STOCK  ON" : "NEW STOCK  OFF", buttonStyle, GUILayout.Height(36f)))
             {
                 includeNew.Value = !includeNew.Value;
             }
@@ -739,14 +737,12 @@ namespace ShelfSenseAutoOrder
 
             GUILayout.Space(13f);
             GUILayout.Label("ORDER NOTIFICATIONS", headingStyle, GUILayout.Height(28f));
-            bool nextNotifications = GUILayout.Button(notificationsEnabled.Value ? "SCREEN OVERLAY  ON" : "SCREEN OVERLAY  OFF", buttonStyle, GUILayout.Height(36f));
-            if (nextNotifications)
+            if (GUILayout.Button(notificationsEnabled.Value ? "SCREEN OVERLAY  ON" : "SCREEN OVERLAY  OFF", buttonStyle, GUILayout.Height(36f)))
             {
                 notificationsEnabled.Value = !notificationsEnabled.Value;
             }
             GUILayout.Space(6f);
-            bool nextChat = GUILayout.Button(chatSummaryEnabled.Value ? "GAME CHAT  ON" : "GAME CHAT  OFF", buttonStyle, GUILayout.Height(36f));
-            if (nextChat)
+            if (GUILayout.Button(chatSummaryEnabled.Value ? "GAME CHAT  ON" : "GAME CHAT  OFF", buttonStyle, GUILayout.Height(36f)))
             {
                 chatSummaryEnabled.Value = !chatSummaryEnabled.Value;
             }
