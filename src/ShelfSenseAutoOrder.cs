@@ -278,8 +278,7 @@ namespace ShelfSenseAutoOrder
 
             // Terminals keep their own row list, which can be non-empty without
             // being connected to ManagerBlackboard's shopping list.
-            OrderingDevice[] devices = FindObjectsOfType<OrderingDevice>();
-            foreach (var device in devices)
+            foreach (var device in FindObjectsOfType<OrderingDevice>())
             {
                 // An active terminal counts as manual ordering even with an empty row list.
                 if (device.isActiveAndEnabled || (device.listParentOBJ != null && device.listParentOBJ.transform.childCount > 0))
@@ -521,8 +520,7 @@ namespace ShelfSenseAutoOrder
                 }
                 else
                 {
-                    string[] baseline = baselineHistory.Value.Split(',');
-                    foreach (string item in baseline)
+                    foreach (string item in baselineHistory.Value.Split(','))
                     {
                         if (int.TryParse(item, out int id))
                         {
@@ -554,8 +552,7 @@ namespace ShelfSenseAutoOrder
         {
             // The format is "id:day" entries joined by ';'. Malformed entries, including the empty
             // default, are skipped.
-            string[] entries = unlockHistory.Value.Split(';');
-            foreach (string entry in entries)
+            foreach (string entry in unlockHistory.Value.Split(';'))
             {
                 string[] parts = entry.Split(':');
                 if (parts.Length == 2 && int.TryParse(parts[0], out int id) && int.TryParse(parts[1], out int day))
