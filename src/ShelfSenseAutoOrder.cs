@@ -440,7 +440,7 @@ namespace ShelfSenseAutoOrder
             {
                 names.Add(lastOrderNames[i]);
             }
-            string message = "Ordered " + boxCount + " box" + (boxCount == 1 ? "" : "es") + " ($" + total.ToString("0.00") + "): " + string.Join(", ", names.ToArray());
+            string message = "Ordered " + boxCount + " box" + (boxCount == 1 ? "" : "es") + " ($" + total.ToString("0.00") + "): " + string.Join(", ", names);
             if (lastOrderNames.Count > shown)
             {
                 message += " +" + (lastOrderNames.Count - shown) + " more";
@@ -516,7 +516,7 @@ namespace ShelfSenseAutoOrder
                     {
                         startingProducts.Add(id);
                     }
-                    baselineHistory.Value = string.Join(",", listing.availableProducts.ConvertAll(id => id.ToString()).ToArray());
+                    baselineHistory.Value = string.Join(",", listing.availableProducts);
                 }
                 else
                 {
@@ -569,7 +569,7 @@ namespace ShelfSenseAutoOrder
             {
                 entries.Add(pair.Key + ":" + pair.Value);
             }
-            unlockHistory.Value = string.Join(";", entries.ToArray());
+            unlockHistory.Value = string.Join(";", entries);
         }
 
         private void OnGUI()
