@@ -450,9 +450,9 @@ namespace ShelfSenseAutoOrder
             {
                 ChatRpcMethod.Invoke(player, new object[] { "ShelfSense", message });
             }
-            catch (Exception inner)
+            catch (Exception e)
             {
-                Logger.LogWarning("Could not send order chat summary: " + inner.Message);
+                Logger.LogWarning("Could not send order chat summary: " + e.Message);
             }
         }
 
